@@ -13,9 +13,8 @@ namespace Launcher
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.WorkingDirectory = Path.GetDirectoryName(path);
-            // Found via WorkingDirectory, since .NET Framework defaults to shell execute, which
-            // looks there.
-            startInfo.FileName = "Game.exe";
+            // A full path: Mono's shell execute does not look for the file in WorkingDirectory.
+            startInfo.FileName = Path.GetFullPath(path);
 
             Process.Start(startInfo);
         }
