@@ -1,0 +1,137 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using OpenTK;
+using OpenTK.Input;
+using Xunit;
+
+namespace GameTests
+{
+    // Drives the real Game as Main makes it, working in the output's win/ folder: keys go through its
+    // own key handlers and each Step is one turn of Run's loop: its events, then its own update.
+    class GameDriver : IDisposable
+    {
+        public static readonly string OutFolder = FindOutFolder();
+        public static readonly string SavesFile = Path.Combine(OutFolder, "bin", "saves.bin");
+
+        public Game.Game Game;
+
+        public GameDriver()
+        {
+            Directory.SetCurrentDirectory(Path.Combine(OutFolder, "win"));
+            Game = new Game.Game();
+            Call("OnLoad", EventArgs.Empty);
+            Call("OnResize", EventArgs.Empty);
+        }
+
+        // A new game from the menu, with no save left from before.
+        public static GameDriver InPlay()
+        {
+            File.Delete(SavesFile);
+            GameDriver driver = new GameDriver();
+            driver.Tap(Key.Number1);
+            Assert.Equal(2, driver.Get<int>("game_mode"));
+            return driver;
+        }
+
+        static string FindOutFolder()
+        {
+            string dir = Path.GetDirectoryName(typeof(GameDriver).Assembly.Location);
+            while(!File.Exists(Path.Combine(dir, "out", "win", "Game.exe")))
+                dir = Path.GetDirectoryName(dir);
+            return Path.Combine(dir, "out");
+        }
+
+        public object Call(string method, params object[] args)
+        {
+            return typeof(Game.Game).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(Game, args);
+        }
+
+        public void Step(int frames = 1)
+        {
+            for(int i = 0; i < frames && Game.Exists; i++)
+            {
+                Game.ProcessEvents();
+                if(Game.Exists)
+                    Call("OnUpdateFrame", new FrameEventArgs(1.0 / 50));
+            }
+        }
+
+        public void Press(Key key)
+        {
+            KeyboardKeyEventArgs args = new KeyboardKeyEventArgs();
+            typeof(KeyboardKeyEventArgs).GetProperty("Key").SetValue(args, key);
+            Call("OnKeyDown", args);
+        }
+
+        public void Release(Key key)
+        {
+            KeyboardKeyEventArgs args = new KeyboardKeyEventArgs();
+            typeof(KeyboardKeyEventArgs).GetProperty("Key").SetValue(args, key);
+            Call("OnKeyUp", args);
+        }
+
+        // Down for a frame, then up for a frame.
+        public void Tap(Key key)
+        {
+            Press(key);
+            Step();
+            Release(key);
+            Step();
+        }
+
+        public static object Get(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        public static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        public T Get<T>(string name)
+        {
+            return (T)Get(Game, name);
+        }
+
+        public void Set(string name, object value)
+        {
+            Set(Game, name, value);
+        }
+
+        public object Hero
+        {
+            get { return Get<object>("hero_object"); }
+        }
+
+        // The first object of the location with this id, as the game's constants name them.
+        public object Find(int name)
+        {
+            foreach(object obj in Get<IEnumerable>("game_objects"))
+                if((int)Get(obj, "Name") == name)
+                    return obj;
+            return null;
+        }
+
+        // Puts the hero on the ground at a tile column of the current location, and lets it settle.
+        public void PlaceHero(int tile_x, int y)
+        {
+            Set(Hero, "X", tile_x * 16 + 8);
+            Set(Hero, "Y", y);
+            Step(5);
+        }
+
+        public string AnimationName(object obj)
+        {
+            IList anims = (IList)Get(Get(obj, "Animations"), "Animations");
+            return (string)Get(anims[(int)Get(obj, "CurrentAnimation")], "Name");
+        }
+
+        public void Dispose()
+        {
+            Game.Dispose();
+        }
+    }
+}
