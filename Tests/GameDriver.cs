@@ -58,10 +58,14 @@ namespace GameTests
             }
         }
 
-        public void Press(Key key)
+        // A key down, with another key (Alt) held where one is named.
+        public void Press(Key key, Key held = Key.Unknown)
         {
             KeyboardKeyEventArgs args = new KeyboardKeyEventArgs();
             typeof(KeyboardKeyEventArgs).GetProperty("Key").SetValue(args, key);
+            object keyboard = new KeyboardState();
+            typeof(KeyboardState).GetMethod("SetKeyState", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(keyboard, new object[] { held, true });
+            typeof(KeyboardKeyEventArgs).GetProperty("Keyboard").SetValue(args, keyboard);
             Call("OnKeyDown", args);
         }
 
@@ -70,6 +74,18 @@ namespace GameTests
             KeyboardKeyEventArgs args = new KeyboardKeyEventArgs();
             typeof(KeyboardKeyEventArgs).GetProperty("Key").SetValue(args, key);
             Call("OnKeyUp", args);
+        }
+
+        // Steps until the condition holds, at most the frames given; tells whether it held.
+        public bool StepUntil(Func<bool> condition, int frames)
+        {
+            for(int i = 0; i < frames; i++)
+            {
+                if(condition())
+                    return true;
+                Step();
+            }
+            return condition();
         }
 
         // Down for a frame, then up for a frame.

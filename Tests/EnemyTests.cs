@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OpenTK.Input;
+using Xunit;
+
+namespace GameTests
+{
+    public class EnemyTests
+    {
+        const int idCrabby = 2;
+        const int idPinkstar = 4;
+        const int idCannon = 5;
+        const int idSeashell = 6;
+        const int idTotem1 = 7;
+        const int idTotem2 = 8;
+        const int idTotem3 = 9;
+        const int idBullet = 252;
+
+        static int Int(object obj, string name)
+        {
+            return (int)GameDriver.Get(obj, name);
+        }
+
+        // Swings the sword, facing the target, whenever it is in reach, until its life is gone.
+        static bool HitUntilDead(GameDriver driver, object target, int frames)
+        {
+            object hero = driver.Hero;
+            return driver.StepUntil(() =>
+            {
+                if(Math.Abs(Int(target, "X") - Int(hero, "X")) < 40 && Math.Abs(Int(target, "Y") - Int(hero, "Y")) < 16
+                    && !(bool)GameDriver.Get(hero, "NoInterruptAnim"))
+                {
+                    GameDriver.Set(hero, "Direction", Int(target, "X") < Int(hero, "X"));
+                    driver.Tap(Key.Space);
+                }
+                return Int(target, "Life") == 0;
+            }, frames);
+        }
+
+        [Fact]
+        public void CrabbyJumpsRunsAttacksDiesOfTwoHitsAndComesBack()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.Set("undead_counter", 100000);
+                driver.PlaceHero(44, 320);
+                object crabby = driver.Find(idCrabby);
+                HashSet<string> seen = new HashSet<string>();
+                Assert.True(driver.StepUntil(() => seen.Add(driver.AnimationName(crabby)) && seen.Contains("EnemyAttack"), 300));
+                Assert.Contains("EnemyJump", seen);
+                Assert.Contains("EnemyRun", seen);
+
+                Assert.True(HitUntilDead(driver, crabby, 600));
+                Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(crabby, "NoActivated"), 200));
+
+                driver.PlaceHero(150, 320);
+                driver.PlaceHero(44, 320);
+                Assert.False((bool)GameDriver.Get(crabby, "NoActivated"));
+                Assert.Equal(2, Int(crabby, "Life"));
+            }
+        }
+
+        [Fact]
+        public void PinkstarRollsAtTheHero()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.Set("undead_counter", 100000);
+                driver.PlaceHero(74, 320);
+                object pinkstar = driver.Find(idPinkstar);
+                Assert.True(driver.StepUntil(() => driver.AnimationName(pinkstar) == "EnemyPrepareAttack", 300));
+                Assert.True(driver.StepUntil(() => Int(pinkstar, "Status") == 2 && driver.AnimationName(pinkstar) == "EnemyAttack", 100));
+            }
+        }
+
+        [Fact]
+        public void SpikesKillEnemies()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.Set("undead_counter", 100000);
+                driver.PlaceHero(30, 320);
+                object crabby = driver.Find(idCrabby);
+                GameDriver.Set(crabby, "X", 41 * 16 + 8);
+                GameDriver.Set(crabby, "Y", 320);
+                Assert.True(driver.StepUntil(() => Int(crabby, "Life") == 0, 50));
+                Assert.True(driver.StepUntil(() => driver.AnimationName(crabby) == "EnemyDead", 50));
+            }
+        }
+
+        [Fact]
+        public void CannonFiresAtTheHeroAndThreeHitsDestroyIt()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.PlaceHero(84, 320);
+                object hero = driver.Hero;
+                Assert.True(driver.StepUntil(() => driver.Find(idBullet) != null, 150));
+                Assert.True(driver.StepUntil(() => Int(hero, "Life") == 58 - 11, 100));
+
+                driver.Set("undead_counter", 100000);
+                driver.PlaceHero(90, 320);
+                object cannon = driver.Find(idCannon);
+                Assert.True(HitUntilDead(driver, cannon, 600));
+                Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(cannon, "NoActivated"), 50));
+            }
+        }
+
+        [Fact]
+        public void DestroyedLowerTotemDropsThoseAbove()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.Set("undead_counter", 100000);
+                driver.PlaceHero(102, 320);
+                object totem1 = driver.Find(idTotem1);
+                object totem2 = driver.Find(idTotem2);
+                object totem3 = driver.Find(idTotem3);
+                int y1 = Int(totem1, "Y");
+                int y2 = Int(totem2, "Y");
+                Assert.True(HitUntilDead(driver, totem3, 600));
+                Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(totem3, "NoActivated"), 50));
+                Assert.Equal(y1 + 21, Int(totem1, "Y"));
+                Assert.Equal(y2 + 21, Int(totem2, "Y"));
+                Assert.Equal(3, Int(totem2, "Life"));
+            }
+        }
+
+        [Fact]
+        public void SeashellFiresOnlyWhileTheHeroIsInWater()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                driver.Set("undead_counter", 100000);
+                driver.Set("hero_water_proof", true);
+                driver.PlaceHero(114, 320);
+                object seashell = driver.Find(idSeashell);
+                Func<bool> shell_bullet = () => driver.Get<System.Collections.IEnumerable>("game_objects").Cast<object>()
+                    .Any(obj => Int(obj, "Name") == idBullet && GameDriver.Get(obj, "Animations") == GameDriver.Get(seashell, "Animations"));
+                Assert.False(driver.StepUntil(shell_bullet, 260));
+                driver.PlaceHero(118, 352);
+                Assert.True(driver.StepUntil(shell_bullet, 260));
+            }
+        }
+    }
+}
