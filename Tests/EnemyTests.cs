@@ -98,6 +98,7 @@ namespace GameTests
                 object hero = driver.Hero;
                 Assert.True(driver.StepUntil(() => driver.Find(idBullet) != null, 150));
                 Assert.True(driver.StepUntil(() => Int(hero, "Life") == 58 - 11, 100));
+                Assert.True(driver.StepUntil(() => Int(hero, "X") < 84 * 16 + 8 - 16, 50)); // knocked back
 
                 driver.Set("undead_counter", 100000);
                 driver.PlaceHero(90, 320);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using OpenTK;
 using OpenTK.Input;
@@ -122,13 +124,19 @@ namespace GameTests
             get { return Get<object>("hero_object"); }
         }
 
-        // The first object of the location with this id, as the game's constants name them.
-        public object Find(int name)
+        // The objects of the location with this id, as the game's constants name them.
+        public List<object> FindAll(int name)
         {
+            List<object> found = new List<object>();
             foreach(object obj in Get<IEnumerable>("game_objects"))
                 if((int)Get(obj, "Name") == name)
-                    return obj;
-            return null;
+                    found.Add(obj);
+            return found;
+        }
+
+        public object Find(int name)
+        {
+            return FindAll(name).FirstOrDefault();
         }
 
         // Puts the hero on the ground at a tile column of the current location, and lets it settle.
