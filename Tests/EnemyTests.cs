@@ -137,8 +137,7 @@ namespace GameTests
                 driver.Set("hero_water_proof", true);
                 driver.PlaceHero(114, 320);
                 object seashell = driver.Find(idSeashell);
-                Func<bool> shell_bullet = () => driver.Get<System.Collections.IEnumerable>("game_objects").Cast<object>()
-                    .Any(obj => Int(obj, "Name") == idBullet && GameDriver.Get(obj, "Animations") == GameDriver.Get(seashell, "Animations"));
+                Func<bool> shell_bullet = () => driver.FindAll(idBullet).Any(obj => GameDriver.Get(obj, "Animations") == GameDriver.Get(seashell, "Animations"));
                 Assert.False(driver.StepUntil(shell_bullet, 260));
                 driver.PlaceHero(118, 352);
                 Assert.True(driver.StepUntil(shell_bullet, 260));

@@ -49,10 +49,12 @@ namespace GameTests
             driver.Set("current_slot", 0);
             driver.Call("LoadLocation");
             driver.Set("undead_counter", 100000);
+            object location_music = driver.Get<object>("game_music_reader");
             driver.PlaceHero(tile_x, y);
             object boss = driver.Find(boss_name);
             Assert.True(driver.StepUntil(() => Int(boss, "Status") != 0, 50));
             Assert.True(driver.Get<bool>("boss_mode"));
+            Assert.NotSame(location_music, driver.Get<object>("game_music_reader"));
             return boss;
         }
 
