@@ -54,7 +54,7 @@ namespace GameTests
                 Assert.True(driver.Get<bool>("hero_water_proof"));
                 Assert.Equal("WProof", driver.AnimationName(driver.Find(idBanner)));
 
-                driver.PlaceHero(30, 288);
+                driver.PlaceHero(30, 272);
                 Assert.True(driver.Get<bool>("double_jump"));
                 Assert.Contains("DJump", driver.FindAll(idBanner).Select(driver.AnimationName));
             }

@@ -522,8 +522,9 @@ namespace DataMaker
             AddObject("BlueDiamant", 20, 19, false, 0, 0);
             AddObject("GreenDiamant", 22, 19, false, 0, 0);
             AddObject("RedDiamant", 24, 19, false, 0, 0);
-            Fill(28, 18, 33, 18, Platform);
-            AddObject("RedPotion", 30, 17, false, 0, 0);
+            Fill(27, 19, 27, 19, Floor); // a step up to the platform
+            Fill(28, 17, 33, 17, Platform);
+            AddObject("RedPotion", 30, 16, false, 0, 0);
             AddObject("BluePotion", 36, 19, false, 0, 0);
             Fill(40, 20, 42, 20, Spike);
             AddObject("Crabby", 50, 19, true, 0, 0);
