@@ -22,22 +22,6 @@ namespace GameTests
             return (int)GameDriver.Get(obj, name);
         }
 
-        // Swings the sword, facing the target, whenever it is in reach, until its life is gone.
-        static bool HitUntilDead(GameDriver driver, object target, int frames)
-        {
-            object hero = driver.Hero;
-            return driver.StepUntil(() =>
-            {
-                if(Math.Abs(Int(target, "X") - Int(hero, "X")) < 40 && Math.Abs(Int(target, "Y") - Int(hero, "Y")) < 16
-                    && !(bool)GameDriver.Get(hero, "NoInterruptAnim"))
-                {
-                    GameDriver.Set(hero, "Direction", Int(target, "X") < Int(hero, "X"));
-                    driver.Tap(Key.Space);
-                }
-                return Int(target, "Life") == 0;
-            }, frames);
-        }
-
         [Fact]
         public void CrabbyJumpsRunsAttacksDiesOfTwoHitsAndComesBack()
         {
@@ -51,7 +35,7 @@ namespace GameTests
                 Assert.Contains("EnemyJump", seen);
                 Assert.Contains("EnemyRun", seen);
 
-                Assert.True(HitUntilDead(driver, crabby, 600));
+                Assert.True(driver.Fight(crabby, 600));
                 Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(crabby, "NoActivated"), 200));
 
                 driver.PlaceHero(150, 320);
@@ -103,7 +87,7 @@ namespace GameTests
                 driver.Set("undead_counter", 100000);
                 driver.PlaceHero(90, 320);
                 object cannon = driver.Find(idCannon);
-                Assert.True(HitUntilDead(driver, cannon, 600));
+                Assert.True(driver.Fight(cannon, 600));
                 Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(cannon, "NoActivated"), 50));
             }
         }
@@ -120,7 +104,7 @@ namespace GameTests
                 object totem3 = driver.Find(idTotem3);
                 int y1 = Int(totem1, "Y");
                 int y2 = Int(totem2, "Y");
-                Assert.True(HitUntilDead(driver, totem3, 600));
+                Assert.True(driver.Fight(totem3, 600));
                 Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(totem3, "NoActivated"), 50));
                 Assert.Equal(y1 + 21, Int(totem1, "Y"));
                 Assert.Equal(y2 + 21, Int(totem2, "Y"));

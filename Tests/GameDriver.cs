@@ -147,6 +147,26 @@ namespace GameTests
             Step(5);
         }
 
+        // Swings the sword at the target while it lives: facing it when in reach, else put back beside it.
+        public bool Fight(object target, int frames)
+        {
+            object hero = Hero;
+            return StepUntil(() =>
+            {
+                int dx = (int)Get(target, "X") - (int)Get(hero, "X");
+                if(Math.Abs(dx) >= 40)
+                {
+                    Set(hero, "X", (int)Get(target, "X") + (dx < 0 ? 30 : -30));
+                }
+                else if(Math.Abs((int)Get(target, "Y") - (int)Get(hero, "Y")) < 16 && !(bool)Get(hero, "NoInterruptAnim"))
+                {
+                    Set(hero, "Direction", dx < 0);
+                    Tap(Key.Space);
+                }
+                return (int)Get(target, "Life") == 0;
+            }, frames);
+        }
+
         public string AnimationName(object obj)
         {
             IList anims = (IList)Get(Get(obj, "Animations"), "Animations");

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using OpenTK.Input;
 using Xunit;
@@ -58,24 +57,12 @@ namespace GameTests
             return boss;
         }
 
-        // Swings the sword at the boss, facing it, until it is gone.
+        // Wears the boss down to its last life, then fights it until it is gone.
         static void Defeat(GameDriver driver, object boss)
         {
             GameDriver.Set(boss, "Life", 1);
-            object hero = driver.Hero;
-            Assert.True(driver.StepUntil(() =>
-            {
-                if(Int(boss, "Life") != 0 && Math.Abs(Int(boss, "X") - Int(hero, "X")) < 40 && Math.Abs(Int(boss, "Y") - Int(hero, "Y")) < 24)
-                {
-                    GameDriver.Set(hero, "Direction", Int(boss, "X") < Int(hero, "X"));
-                    driver.Tap(Key.Space);
-                }
-                else if(Int(boss, "Life") != 0)
-                {
-                    GameDriver.Set(hero, "X", Int(boss, "X") + (Int(boss, "X") < Int(hero, "X") ? 30 : -30));
-                }
-                return Int(boss, "Name") == 0 || driver.Get<int>("game_mode") != 2;
-            }, 1500));
+            Assert.True(driver.Fight(boss, 1500));
+            Assert.True(driver.StepUntil(() => Int(boss, "Name") == 0 || driver.Get<int>("game_mode") != 2, 300));
         }
 
         static int[,] Tiles(GameDriver driver)
