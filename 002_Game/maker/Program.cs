@@ -551,11 +551,7 @@ namespace DataMaker
             Fill(0, 28, 255, 63, Floor);
             AddObject("Door", 8, 27, false, 0, 2);
             AddObject("Hero", 10, 27, false, 0, 0);
-            Fill(60, 20, 77, 20, Floor);
-            Fill(60, 20, 60, 25, Floor);
-            Fill(77, 20, 77, 25, Floor);
-            SetGate(60, 26, 196, 212);
-            SetGate(77, 26, 197, 213);
+            Arena(60, 77, 20, 26, new byte[] { 196, 212, 197, 213 });
             AddObject("BigGuy", 70, 27, true, 0, 0);
             SaveLocation(1);
         }
@@ -568,26 +564,27 @@ namespace DataMaker
             Fill(0, 27, 255, 63, Floor);
             AddObject("Door", 8, 26, false, 0, 3);
             AddObject("Hero", 10, 26, false, 0, 0);
-            Fill(41, 19, 58, 19, Floor);
-            Fill(41, 19, 41, 24, Floor);
-            Fill(58, 19, 58, 24, Floor);
-            SetGate(41, 25, 213, 197);
-            SetGate(58, 25, 212, 196);
+            Arena(41, 58, 19, 25, new byte[] { 213, 197, 212, 196 });
             AddObject("Captain", 50, 26, true, 0, 0);
             Fill(70, 27, 75, 49, Empty);
             Fill(70, 50, 140, 50, WaterSurface);
             Fill(70, 51, 140, 61, Water);
-            Fill(109, 55, 126, 55, Floor);
-            Fill(109, 55, 109, 59, Floor);
-            Fill(126, 55, 126, 59, Floor);
+            Arena(109, 126, 55, 60, new byte[] { Water, Water, Water, Water });
             AddObject("Whale", 117, 61, true, 0, 0);
             SaveLocation(2);
         }
 
-        static void SetGate(int x, int y, byte top, byte bottom)
+        // A boss's arena: a ceiling at row top over columns left to right, its walls down to the doorways
+        // at rows gate_y and gate_y+1, which hold the tiles given: left top, left bottom, right top, right bottom.
+        static void Arena(int left, int right, int top, int gate_y, byte[] doorways)
         {
-            map[x, y] = top;
-            map[x, y + 1] = bottom;
+            Fill(left, top, right, top, Floor);
+            Fill(left, top, left, gate_y - 1, Floor);
+            Fill(right, top, right, gate_y - 1, Floor);
+            map[left, gate_y] = doorways[0];
+            map[left, gate_y + 1] = doorways[1];
+            map[right, gate_y] = doorways[2];
+            map[right, gate_y + 1] = doorways[3];
         }
     }
 }
