@@ -17,11 +17,6 @@ namespace GameTests
         const int idTotem3 = 9;
         const int idBullet = 252;
 
-        static int Int(object obj, string name)
-        {
-            return (int)GameDriver.Get(obj, name);
-        }
-
         [Fact]
         public void CrabbyJumpsRunsAttacksDiesOfTwoHitsAndComesBack()
         {
@@ -41,7 +36,7 @@ namespace GameTests
                 driver.PlaceHero(150, 320);
                 driver.PlaceHero(44, 320);
                 Assert.False((bool)GameDriver.Get(crabby, "NoActivated"));
-                Assert.Equal(2, Int(crabby, "Life"));
+                Assert.Equal(2, GameDriver.Int(crabby, "Life"));
             }
         }
 
@@ -54,7 +49,7 @@ namespace GameTests
                 driver.PlaceHero(74, 320);
                 object pinkstar = driver.Find(idPinkstar);
                 Assert.True(driver.StepUntil(() => driver.AnimationName(pinkstar) == "EnemyPrepareAttack", 300));
-                Assert.True(driver.StepUntil(() => Int(pinkstar, "Status") == 2 && driver.AnimationName(pinkstar) == "EnemyAttack", 100));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(pinkstar, "Status") == 2 && driver.AnimationName(pinkstar) == "EnemyAttack", 100));
             }
         }
 
@@ -68,7 +63,7 @@ namespace GameTests
                 object crabby = driver.Find(idCrabby);
                 GameDriver.Set(crabby, "X", 41 * 16 + 8);
                 GameDriver.Set(crabby, "Y", 320);
-                Assert.True(driver.StepUntil(() => Int(crabby, "Life") == 0, 50));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(crabby, "Life") == 0, 50));
                 Assert.True(driver.StepUntil(() => driver.AnimationName(crabby) == "EnemyDead", 50));
             }
         }
@@ -81,8 +76,8 @@ namespace GameTests
                 driver.PlaceHero(84, 320);
                 object hero = driver.Hero;
                 Assert.True(driver.StepUntil(() => driver.Find(idBullet) != null, 150));
-                Assert.True(driver.StepUntil(() => Int(hero, "Life") == 58 - 11, 100));
-                Assert.True(driver.StepUntil(() => Int(hero, "X") < 84 * 16 + 8 - 16, 50)); // knocked back
+                Assert.True(driver.StepUntil(() => GameDriver.Int(hero, "Life") == 58 - 11, 100));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(hero, "X") < 84 * 16 + 8 - 16, 50)); // knocked back
 
                 driver.Set("undead_counter", 100000);
                 driver.PlaceHero(90, 320);
@@ -102,13 +97,13 @@ namespace GameTests
                 object totem1 = driver.Find(idTotem1);
                 object totem2 = driver.Find(idTotem2);
                 object totem3 = driver.Find(idTotem3);
-                int y1 = Int(totem1, "Y");
-                int y2 = Int(totem2, "Y");
+                int y1 = GameDriver.Int(totem1, "Y");
+                int y2 = GameDriver.Int(totem2, "Y");
                 Assert.True(driver.Fight(totem3, 600));
                 Assert.True(driver.StepUntil(() => (bool)GameDriver.Get(totem3, "NoActivated"), 50));
-                Assert.Equal(y1 + 21, Int(totem1, "Y"));
-                Assert.Equal(y2 + 21, Int(totem2, "Y"));
-                Assert.Equal(3, Int(totem2, "Life"));
+                Assert.Equal(y1 + 21, GameDriver.Int(totem1, "Y"));
+                Assert.Equal(y2 + 21, GameDriver.Int(totem2, "Y"));
+                Assert.Equal(3, GameDriver.Int(totem2, "Life"));
             }
         }
 

@@ -109,6 +109,11 @@ namespace GameTests
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
         }
 
+        public static int Int(object target, string name)
+        {
+            return (int)Get(target, name);
+        }
+
         public T Get<T>(string name)
         {
             return (T)Get(Game, name);
@@ -129,7 +134,7 @@ namespace GameTests
         {
             List<object> found = new List<object>();
             foreach(object obj in Get<IEnumerable>("game_objects"))
-                if((int)Get(obj, "Name") == name)
+                if(Int(obj, "Name") == name)
                     found.Add(obj);
             return found;
         }
@@ -153,24 +158,24 @@ namespace GameTests
             object hero = Hero;
             return StepUntil(() =>
             {
-                int dx = (int)Get(target, "X") - (int)Get(hero, "X");
+                int dx = Int(target, "X") - Int(hero, "X");
                 if(Math.Abs(dx) >= 40)
                 {
-                    Set(hero, "X", (int)Get(target, "X") + (dx < 0 ? 30 : -30));
+                    Set(hero, "X", Int(target, "X") + (dx < 0 ? 30 : -30));
                 }
-                else if(Math.Abs((int)Get(target, "Y") - (int)Get(hero, "Y")) < 16 && !(bool)Get(hero, "NoInterruptAnim"))
+                else if(Math.Abs(Int(target, "Y") - Int(hero, "Y")) < 16 && !(bool)Get(hero, "NoInterruptAnim"))
                 {
                     Set(hero, "Direction", dx < 0);
                     Tap(Key.Space);
                 }
-                return (int)Get(target, "Life") == 0;
+                return Int(target, "Life") == 0;
             }, frames);
         }
 
         public string AnimationName(object obj)
         {
             IList anims = (IList)Get(Get(obj, "Animations"), "Animations");
-            return (string)Get(anims[(int)Get(obj, "CurrentAnimation")], "Name");
+            return (string)Get(anims[Int(obj, "CurrentAnimation")], "Name");
         }
 
         public void Dispose()

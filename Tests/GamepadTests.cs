@@ -51,10 +51,10 @@ namespace GameTests
                 Pad(0, 0, 0);
                 driver.Step(2);
                 object hero = driver.Hero;
-                int x = (int)GameDriver.Get(hero, "X");
+                int x = GameDriver.Int(hero, "X");
                 Pad(0, 20000, 0); // stick right
                 driver.Step(20);
-                Assert.True((int)GameDriver.Get(hero, "X") > x + 20);
+                Assert.True(GameDriver.Int(hero, "X") > x + 20);
                 Assert.True(driver.StepUntil(() => File.Exists(pad_file + ".vibration"), 40)); // the skull
                 Assert.Equal("30000 50000", File.ReadAllText(pad_file + ".vibration"));
                 driver.Step(6);
@@ -62,7 +62,7 @@ namespace GameTests
 
                 Pad(0x2000, 0, 0); // B
                 driver.Step(6);
-                Assert.True((int)GameDriver.Get(hero, "Y") < 320);
+                Assert.True(GameDriver.Int(hero, "Y") < 320);
                 Pad(0, 0, 0);
                 driver.Step(60);
                 Pad(0x4000, 0, 0); // X

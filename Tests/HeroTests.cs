@@ -13,12 +13,12 @@ namespace GameTests
             using(GameDriver driver = GameDriver.InPlay())
             {
                 object hero = driver.Hero;
-                int x = (int)GameDriver.Get(hero, "X");
+                int x = GameDriver.Int(hero, "X");
                 driver.Press(Key.Right);
                 driver.Step(30);
                 Assert.Equal("HeroRun", driver.AnimationName(hero));
                 driver.Release(Key.Right);
-                Assert.True((int)GameDriver.Get(hero, "X") > x + 40);
+                Assert.True(GameDriver.Int(hero, "X") > x + 40);
                 Assert.True(driver.Get<int>("x_home") > 16);
 
                 driver.Press(Key.Down);
@@ -27,8 +27,8 @@ namespace GameTests
                 driver.Release(Key.Down);
 
                 driver.Tap(Key.Up);
-                Assert.True(driver.StepUntil(() => (int)GameDriver.Get(hero, "Y") < 290, 20));
-                Assert.True(driver.StepUntil(() => (int)GameDriver.Get(hero, "Y") == 320, 60));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(hero, "Y") < 290, 20));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(hero, "Y") == 320, 60));
 
                 driver.Tap(Key.Space);
                 Assert.Equal("HeroAttack0", driver.AnimationName(hero));
@@ -65,7 +65,7 @@ namespace GameTests
                 driver.PlaceHero(60, 320);
                 driver.Step(250);
                 object status_bar = driver.Get<object>("status_bar");
-                Assert.Equal(driver.Get<int>("x_home") + 4, (int)GameDriver.Get(status_bar, "X"));
+                Assert.Equal(driver.Get<int>("x_home") + 4, GameDriver.Int(status_bar, "X"));
                 foreach(object digit in driver.Get<object[]>("left_treasure_digits"))
                     Assert.Equal("D6", driver.AnimationName(digit));
                 Assert.Equal("LastDiamant0", driver.AnimationName(driver.Get<object>("last_diamant")));
@@ -84,12 +84,12 @@ namespace GameTests
                 driver.Step(40);
                 foreach(Key key in new Key[] { Key.L, Key.O, Key.H })
                     driver.Tap(key);
-                Assert.Equal(10, (int)GameDriver.Get(hero, "Life"));
+                Assert.Equal(10, GameDriver.Int(hero, "Life"));
 
                 driver.Step(40);
                 foreach(Key key in new Key[] { Key.L, Key.V, Key.D, Key.L, Key.O, Key.H })
                     driver.Tap(key);
-                Assert.Equal(58, (int)GameDriver.Get(hero, "Life"));
+                Assert.Equal(58, GameDriver.Int(hero, "Life"));
             }
         }
 

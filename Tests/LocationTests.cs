@@ -10,11 +10,6 @@ namespace GameTests
         const int idWhale = 14;
         const int idCaptain = 15;
 
-        static int Int(object obj, string name)
-        {
-            return (int)GameDriver.Get(obj, name);
-        }
-
         // Holds Up beside a door until the location it leads to is loaded.
         static void EnterDoor(GameDriver driver, int location)
         {
@@ -31,13 +26,13 @@ namespace GameTests
             {
                 driver.PlaceHero(141, 320);
                 EnterDoor(driver, 1);
-                Assert.InRange(Int(driver.Hero, "X"), 10 * 16, 10 * 16 + 16);
+                Assert.InRange(GameDriver.Int(driver.Hero, "X"), 10 * 16, 10 * 16 + 16);
                 Assert.Equal("loc1", driver.Get<string>("current_music"));
 
                 driver.PlaceHero(9, 28 * 16);
                 EnterDoor(driver, 0);
                 Assert.Equal(2, driver.Get<int>("current_slot"));
-                Assert.InRange(Int(driver.Hero, "X"), 142 * 16, 142 * 16 + 16);
+                Assert.InRange(GameDriver.Int(driver.Hero, "X"), 142 * 16, 142 * 16 + 16);
             }
         }
 
@@ -51,7 +46,7 @@ namespace GameTests
             object location_music = driver.Get<object>("game_music_reader");
             driver.PlaceHero(tile_x, y);
             object boss = driver.Find(boss_name);
-            Assert.True(driver.StepUntil(() => Int(boss, "Status") != 0, 50));
+            Assert.True(driver.StepUntil(() => GameDriver.Int(boss, "Status") != 0, 50));
             Assert.True(driver.Get<bool>("boss_mode"));
             Assert.NotSame(location_music, driver.Get<object>("game_music_reader"));
             return boss;
@@ -62,7 +57,7 @@ namespace GameTests
         {
             GameDriver.Set(boss, "Life", 1);
             Assert.True(driver.Fight(boss, 1500));
-            Assert.True(driver.StepUntil(() => Int(boss, "Name") == 0 || driver.Get<int>("game_mode") != 2, 300));
+            Assert.True(driver.StepUntil(() => GameDriver.Int(boss, "Name") == 0 || driver.Get<int>("game_mode") != 2, 300));
         }
 
         static int[,] Tiles(GameDriver driver)
@@ -97,7 +92,7 @@ namespace GameTests
                 Assert.Equal(213, Tiles(driver)[41, 25]);
                 Assert.Equal(196, Tiles(driver)[58, 26]);
                 Assert.False(driver.Get<bool>("boss_mode"));
-                Assert.Equal(58, Int(driver.Hero, "Life"));
+                Assert.Equal(58, GameDriver.Int(driver.Hero, "Life"));
                 byte[] save = File.ReadAllBytes(GameDriver.SavesFile);
                 Assert.Equal(4, save[save.Length - 1]);
 
@@ -145,7 +140,7 @@ namespace GameTests
                 Assert.True(driver.Get<bool[,]>("collected_diamants")[0, 0]);
                 Assert.True(driver.Get<bool>("hero_water_proof"));
                 Assert.Equal(1, driver.Get<int>("current_slot"));
-                Assert.Equal(12 * 16 + 8, Int(driver.Hero, "X"));
+                Assert.Equal(12 * 16 + 8, GameDriver.Int(driver.Hero, "X"));
             }
         }
 

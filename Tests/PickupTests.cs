@@ -11,7 +11,7 @@ namespace GameTests
 
         static int Life(GameDriver driver)
         {
-            return (int)GameDriver.Get(driver.Hero, "Life");
+            return GameDriver.Int(driver.Hero, "Life");
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace GameTests
             {
                 driver.PlaceHero(41, 320);
                 Assert.True(driver.StepUntil(() => Life(driver) == 58 - 20, 20));
-                Assert.True((int)GameDriver.Get(driver.Hero, "YAccel") < 0);
+                Assert.True(GameDriver.Int(driver.Hero, "YAccel") < 0);
             }
         }
 
@@ -80,7 +80,7 @@ namespace GameTests
                 driver.PlaceHero(118, 352);
                 Assert.True(Life(driver) < 58);
                 Assert.True(driver.StepUntil(() => driver.Find(idBubble) != null, 20));
-                Assert.True(driver.StepUntil(() => (int)GameDriver.Get(driver.Hero, "X") == 12 * 16 + 8, 300));
+                Assert.True(driver.StepUntil(() => GameDriver.Int(driver.Hero, "X") == 12 * 16 + 8, 300));
                 Assert.Equal(58, Life(driver));
             }
         }
