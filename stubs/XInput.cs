@@ -62,7 +62,19 @@ namespace SharpDX.XInput
         public State GetState()
         {
             State state = new State();
-            string[] values = File.ReadAllText(pad_file).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string[] values;
+            try
+            {
+                values = File.ReadAllText(pad_file).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            }
+            catch (IOException)
+            {
+                return state;
+            }
+            if (values.Length < 3)
+            {
+                return state;
+            }
             state.Gamepad.Buttons = (GamepadButtonFlags)(short)int.Parse(values[0]);
             state.Gamepad.LeftThumbX = short.Parse(values[1]);
             state.Gamepad.LeftThumbY = short.Parse(values[2]);
