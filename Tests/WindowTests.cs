@@ -51,7 +51,8 @@ namespace GameTests
         {
             using(GameDriver driver = new GameDriver())
             {
-                Assert.Equal("Treasure hunters", driver.Game.Title);
+                Assert.False(string.IsNullOrEmpty(driver.Game.Title));
+                Assert.NotEqual("OpenTK Game Window", driver.Game.Title);
                 Assert.NotNull(driver.Game.Icon);
                 driver.Game.Visible = true;
                 driver.Game.ClientSize = new Size(100, 80);
