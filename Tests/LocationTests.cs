@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using OpenTK.Input;
 using Xunit;
 
@@ -141,6 +142,26 @@ namespace GameTests
                 Assert.True(driver.Get<bool>("hero_water_proof"));
                 Assert.Equal(1, driver.Get<int>("current_slot"));
                 Assert.Equal(12 * 16 + 8, GameDriver.Int(driver.Hero, "X"));
+            }
+        }
+
+        [Fact]
+        public void SaveThatCannotBeWrittenIsGivenUpAndPlayGoesOn()
+        {
+            using(GameDriver driver = GameDriver.InPlay())
+            {
+                File.Delete(GameDriver.SavesFile);
+                Directory.CreateDirectory(GameDriver.SavesFile); // saves.bin can't be opened as a file
+                try
+                {
+                    Assert.True(Task.Run(() => driver.Call("SaveState")).Wait(5000));
+                    driver.Step(5);
+                    Assert.Equal(2, driver.Get<int>("game_mode"));
+                }
+                finally
+                {
+                    Directory.Delete(GameDriver.SavesFile);
+                }
             }
         }
 

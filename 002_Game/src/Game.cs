@@ -443,7 +443,7 @@ namespace Game
             if(e.Key==Key.Right) PressedKeysStatus= (byte)(PressedKeysStatus & ~Key_Right);
             if(e.Key==Key.Left) PressedKeysStatus= (byte)(PressedKeysStatus & ~Key_Left);
             if(e.Key==Key.Down) PressedKeysStatus= (byte)(PressedKeysStatus & ~Key_Down);
-            if(e.Key==Key.Up) PressedKeysStatus= (byte)(PressedKeysStatus & (Key_Right|Key_Left|Key_Down|Key_Fire));
+            if(e.Key==Key.Up) PressedKeysStatus= (byte)(PressedKeysStatus & ~(Key_Up|Key_Jump));
             if(e.Key==Key.Escape) PressedKeysStatus= (byte)(PressedKeysStatus & ~Key_Pause);
             base.OnKeyUp(e);
         }
@@ -679,7 +679,7 @@ namespace Game
                 {
                     if(test_obj.Name==0) 
                     {
-                        break;
+                        continue;
                     }
                     else if((!test_obj.NoActivated)&&(!test_obj.NoVisible)
                         &&(test_obj.Priority==k)
@@ -1205,6 +1205,7 @@ namespace Game
                 }
                 catch
                 {
+                    break; //can't be written: play goes on without the save
                 }
             }
         }
@@ -2949,6 +2950,7 @@ namespace Game
                     for(int x=0;x<width;x++)
                         temp_image_drawer.DrawImage(bitmap_tiles[proj_reader.ReadInt32()],1+x*8,1+y*8);
                 }
+                temp_image_drawer.Dispose();
                 sprite_img.Image = new Texture(temp_bmp);
                 spr.Sprites.Add(sprite_img);
             }
@@ -3075,6 +3077,7 @@ namespace Game
             if(game_music!=null)
             {
                 game_music.Dispose();
+                game_music_reader.Dispose();
             }
             game_music_reader=new NAudio.Vorbis.VorbisWaveReader("..\\res\\music\\"+music_name+".ogg");
   
