@@ -8,9 +8,9 @@ using System.IO;
 namespace DataMaker
 {
     // Writes the game's placeholder data, in the formats that Game.cs reads, into the folder given
-    // (002_Game): res/animations, res/screens, res/locations, res/sfx, res/music and win/*.png.
+    // (Game): res/animations, res/screens, res/locations, res/sfx, res/music and win/*.png.
     // Every image is one flat colour, every sound silent; the music goes through Debian's oggenc.
-    // Run: dotnet run --project 002_Game/maker -- 002_Game
+    // Run: dotnet run --project Game/maker -- Game
     class Program
     {
         static string root;
