@@ -142,7 +142,7 @@ namespace Game
                         {
                             int t = 24;
                             if ((target_obj.Name == idTotem1) || (target_obj.Name == idTotem2) || (target_obj.Name == idTotem3))
-                                t = idBlueDiamant;
+                                t = 16;
                         
                             if(SeeToObject(obj, target_obj) && (GetYDist(target_obj)<t) && (GetXDist(target_obj)<48))
                             {
@@ -210,15 +210,15 @@ namespace Game
                     new_obj=CreateObject();
                     new_obj.Name=idBullet;
                     new_obj.Direction=obj.Direction;
-                    int fire_x=idBottle;
+                    int fire_x=20;
                     if(new_obj.Direction) fire_x=(-1)*fire_x; 
                     new_obj.X=obj.X+fire_x;
                     new_obj.Y=obj.Y-6;
-                    new_obj.Value=idDust;
+                    new_obj.Value=255;
                     new_obj.Animations=obj.Animations;
                     if(obj.Name==idCannon)
                     {
-                        new_obj.Status=idDust;
+                        new_obj.Status=255;
                         y_home=y_home+3;
                     }
                     InitAnimation(new_obj,"CannonBullet",true);
@@ -251,7 +251,7 @@ namespace Game
                         {
                             if((obj.Value==target_obj.Value) && ((target_obj.Name==idTotem2)||(target_obj.Name==idTotem1)))
                             {
-                                target_obj.Y=target_obj.Y+idDoor;
+                                target_obj.Y=target_obj.Y+21;
                             }
                         }
                     }
@@ -261,7 +261,7 @@ namespace Game
                             {
                             if((obj.Value==target_obj.Value) && (target_obj.Name==idTotem1))
                             {
-                                target_obj.Y=target_obj.Y+idDoor;
+                                target_obj.Y=target_obj.Y+21;
                             }
                         }
                     }
@@ -1184,7 +1184,7 @@ namespace Game
                     BinaryWriter wr = new BinaryWriter(File.Open(saves_file_name,FileMode.Create,FileAccess.Write));
                     for(int i=0;i<6;i++)
                     {
-                        for(int j=0;j<idWhale;j++)
+                        for(int j=0;j<14;j++)
                         {
                             byte temp_byte=0;
                             for(int k=0;k<8;k++)
@@ -1239,7 +1239,7 @@ namespace Game
                 BinaryReader rd = new BinaryReader(File.Open(saves_file_name,FileMode.Open));
                 for(int i=0;i<6;i++)
                 {
-                    for(int j=0;j<idWhale;j++)
+                    for(int j=0;j<14;j++)
                     {
                         byte temp_byte=rd.ReadByte();
                         for(int k=0;k<8;k++)
@@ -2128,10 +2128,10 @@ namespace Game
                 if(GetXDist(obj)<112)
                 {
                     boss_mode=true;
-                    SetTile(109,60,idBubble);
-                    SetTile(109,61,idBubble);
-                    SetTile(126,60,idBubble);
-                    SetTile(126,61,idBubble);
+                    SetTile(109,60,254);
+                    SetTile(109,61,254);
+                    SetTile(126,60,254);
+                    SetTile(126,61,254);
                     obj.Status++;
                     MuteMusic();
                     System.Threading.Thread.Sleep(500);
@@ -2222,10 +2222,10 @@ namespace Game
                 if(GetXDist(obj)<112)
                 {
                     boss_mode=true;
-                    SetTile(60,26,idBubble);
-                    SetTile(60,27,idBubble);
-                    SetTile(77,26,idBubble);
-                    SetTile(77,27,idBubble);
+                    SetTile(60,26,254);
+                    SetTile(60,27,254);
+                    SetTile(77,26,254);
+                    SetTile(77,27,254);
                     SwapBuffers();
                     obj.Status++;
                     MuteMusic();
@@ -2335,10 +2335,10 @@ namespace Game
                 if(GetXDist(obj)<112)
                 {
                     boss_mode=true;
-                    SetTile(41,25,idBubble);
-                    SetTile(41,26,idBubble);
-                    SetTile(58,25,idBubble);
-                    SetTile(58,26,idBubble);
+                    SetTile(41,25,254);
+                    SetTile(41,26,254);
+                    SetTile(58,25,254);
+                    SetTile(58,26,254);
                     obj.Status++;
                     MuteMusic();
                     System.Threading.Thread.Sleep(500);
