@@ -379,10 +379,10 @@ namespace Game
             {
                 x_input_gamepad = x_input_controller.GetState().Gamepad;
 
-                if((x_input_gamepad.LeftThumbY > 15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadUp)!=0)) GamepadStatus |= 8;
-                if((x_input_gamepad.LeftThumbY < -15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadDown)!=0)) GamepadStatus |= 4;
-                if((x_input_gamepad.LeftThumbX < -15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadLeft)!=0)) GamepadStatus |= 2;
-                if((x_input_gamepad.LeftThumbX > 15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadRight)!=0)) GamepadStatus |= 1;
+                if((x_input_gamepad.LeftThumbY > 15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadUp)!=0)) GamepadStatus |= Key_Up;
+                if((x_input_gamepad.LeftThumbY < -15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadDown)!=0)) GamepadStatus |= Key_Down;
+                if((x_input_gamepad.LeftThumbX < -15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadLeft)!=0)) GamepadStatus |= Key_Left;
+                if((x_input_gamepad.LeftThumbX > 15000) || ((x_input_gamepad.Buttons & GamepadButtonFlags.DPadRight)!=0)) GamepadStatus |= Key_Right;
                 if((x_input_gamepad.Buttons & (GamepadButtonFlags.X | GamepadButtonFlags.Y))!=0) {GamepadStatus |= Key_Map;}
                 if((x_input_gamepad.Buttons & GamepadButtonFlags.A)!=0) {GamepadStatus |= Key_Fire;}
                 if((x_input_gamepad.Buttons & GamepadButtonFlags.B)!=0) {GamepadStatus |= Key_Jump;}
@@ -933,7 +933,7 @@ namespace Game
                 {
                     hero_object.Life=0;
                     anim_name="HeroCriticalDamage";
-                    rand_dmg_sfx+=1; //sfx.hero_damage_1;
+                    rand_dmg_sfx=sfx.hero_damage_1;
                 }
                 InitSFX(rand_dmg_sfx,true);
                 InitAnimation(hero_object, anim_name, true);
@@ -1690,7 +1690,7 @@ namespace Game
                 {
                     obj.Life=0;
                     new_anim="HeroCriticalDamage";
-                    rand_dmg_sfx+=1; //sfx.hero_damage_1;
+                    rand_dmg_sfx=sfx.hero_damage_1;
                     obj.XAccel=(-1)*4;
                 }
                 InitSFX(rand_dmg_sfx,true);
