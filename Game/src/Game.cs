@@ -140,11 +140,11 @@ namespace Game
                             && (target_obj.Name<idBlueDiamant)
                             && (target_obj.Life!=0)) //if is enemy
                         {
-                            int t = 24;
+                            int max_ydist = 24;
                             if ((target_obj.Name == idTotem1) || (target_obj.Name == idTotem2) || (target_obj.Name == idTotem3))
-                                t = 16;
+                                max_ydist = 16;
                         
-                            if(SeeToObject(obj, target_obj) && (GetYDist(target_obj)<t) && (GetXDist(target_obj)<48))
+                            if(SeeToObject(obj, target_obj) && (GetYDist(target_obj)<max_ydist) && (GetXDist(target_obj)<48))
                             {
                                 string anim="EnemyDamage";
                                 if(target_obj.Name<idCannon)
@@ -160,35 +160,35 @@ namespace Game
                                     target_obj.YAccel=(-1)*10;
                                     target_obj.XAccel=(-1)*4;
                                 }
-                                sfx rand_dmg_sfx=sfx.cannon;
+                                sfx dmg_sfx=sfx.cannon;
                                 switch(target_obj.Name)
                                 {
                                     case idCannon:
                                     case idTotem1:
                                     case idTotem2:
                                     case idTotem3:
-                                        rand_dmg_sfx=sfx.enemy_damage_5;
+                                        dmg_sfx=sfx.enemy_damage_5;
                                         if(target_obj.Life==0)
                                         {
-                                            rand_dmg_sfx=sfx.enemy_damage_6;
+                                            dmg_sfx=sfx.enemy_damage_6;
                                         }
                                         break;
                                     case idWhale: 
-                                        rand_dmg_sfx=sfx.enemy_damage_1; 
+                                        dmg_sfx=sfx.enemy_damage_1; 
                                         break;
                                     case idCrabby:
                                     case idBigGuy:
                                     case idCaptain:
-                                        rand_dmg_sfx=sfx.enemy_damage_2;
+                                        dmg_sfx=sfx.enemy_damage_2;
                                         break;
                                     case idToothy:
-                                        rand_dmg_sfx=sfx.enemy_damage_3;
+                                        dmg_sfx=sfx.enemy_damage_3;
                                         break;
                                     case idPinkstar:
-                                        rand_dmg_sfx=sfx.enemy_damage_4;
+                                        dmg_sfx=sfx.enemy_damage_4;
                                         break;
                                 }
-                                InitSFX(rand_dmg_sfx,true);
+                                InitSFX(dmg_sfx,true);
                             }
                         }
                     }
@@ -222,23 +222,23 @@ namespace Game
                         y_home=y_home+3;
                     }
                     InitAnimation(new_obj,"CannonBullet",true);
-                    sfx rand_fire_sfx=sfx.cannon;
+                    sfx fire_sfx=sfx.cannon;
                     switch(obj.Name)
                     {
                         case idTotem1:
                         case idTotem2:
                         case idTotem3:
-                            rand_fire_sfx=sfx.totem;
+                            fire_sfx=sfx.totem;
                             break;
                         case idSeashell:
-                            rand_fire_sfx=sfx.seashell;
+                            fire_sfx=sfx.seashell;
                             break;
                         case idCannon:
-                            rand_fire_sfx=sfx.cannon;
+                            fire_sfx=sfx.cannon;
                             SetVibration(10000,50000,10);
                             break;
                     }
-                    InitSFX(rand_fire_sfx,true);
+                    InitSFX(fire_sfx,true);
                     break;
                 case "event_destroy":
                     obj.NoActivated=true;
@@ -847,20 +847,20 @@ namespace Game
             int newy=y_home+y_offset;
             int xdist=newx-obj.X;
             int ydist=newy-obj.Y;
-            int XAccel=0;
-            int YAccel=0;
+            int x_step=0;
+            int y_step=0;
             if(Math.Abs(xdist)>=(Math.Abs(ydist)))
             {
-                XAccel = (Math.Sign(xdist))*256;
-                if(xdist!=0) YAccel=(ydist*256)/Math.Abs(xdist);
+                x_step = (Math.Sign(xdist))*256;
+                if(xdist!=0) y_step=(ydist*256)/Math.Abs(xdist);
             }
             else
             {
-                YAccel = (Math.Sign(ydist))*256;
-                if(ydist!=0) XAccel=(xdist*256)/Math.Abs(ydist);
+                y_step = (Math.Sign(ydist))*256;
+                if(ydist!=0) x_step=(xdist*256)/Math.Abs(ydist);
             }
-            int full_x = (obj.X*256)+obj.XAccel+XAccel*8;
-            int full_y = (obj.Y*256)+obj.YAccel+YAccel*8;
+            int full_x = (obj.X*256)+obj.XAccel+x_step*8;
+            int full_y = (obj.Y*256)+obj.YAccel+y_step*8;
             obj.X=full_x/256;
             obj.Y=full_y/256;
             obj.XAccel=full_x%256;
@@ -927,15 +927,15 @@ namespace Game
                 ) //наносим урон и отбрасываем
             {
                 string anim_name = "HeroDamage";
-                sfx rand_dmg_sfx = sfx.hero_damage_0;
+                sfx dmg_sfx = sfx.hero_damage_0;
                 hero_object.Life -= 11;
                 if(hero_object.Life<=0)
                 {
                     hero_object.Life=0;
                     anim_name="HeroCriticalDamage";
-                    rand_dmg_sfx=sfx.hero_damage_1;
+                    dmg_sfx=sfx.hero_damage_1;
                 }
-                InitSFX(rand_dmg_sfx,true);
+                InitSFX(dmg_sfx,true);
                 InitAnimation(hero_object, anim_name, true);
                 hero_object.XAccel=1;
                 hero_object.YAccel=(-1)*10;
@@ -1631,7 +1631,7 @@ namespace Game
             bool crouch = false;
             string new_anim="HeroIdle";
             string dust_anim="";
-            bool xobj_in_air=Gravity(obj, 11);
+            bool in_air=Gravity(obj, 11);
             obj.Flash=false;
 
             in_water=(GetProperty(obj, 0, -28)==isWater);
@@ -1664,7 +1664,7 @@ namespace Game
                         obj.XAccel=0;
                     }
                 }
-                hero_on_air=xobj_in_air;
+                hero_on_air=in_air;
                 if(hero_on_air)
                 {
                     MoveObject(obj,(-1)*4, 14);
@@ -1684,30 +1684,30 @@ namespace Game
             else if((GetProperty(obj, 0, 1)==isSpike) && (obj.Life!=0))
             {
                 new_anim="HeroDamage";
-                sfx rand_dmg_sfx = sfx.hero_damage_0;
+                sfx dmg_sfx = sfx.hero_damage_0;
                 obj.Life -= 20;
                 if(obj.Life<=0)
                 {
                     obj.Life=0;
                     new_anim="HeroCriticalDamage";
-                    rand_dmg_sfx=sfx.hero_damage_1;
+                    dmg_sfx=sfx.hero_damage_1;
                     obj.XAccel=(-1)*4;
                 }
-                InitSFX(rand_dmg_sfx,true);
+                InitSFX(dmg_sfx,true);
                 InitAnimation(obj, new_anim, true);
                 obj.NoInterruptAnim=true;
                 obj.YAccel=(-1)*20;
             }
             else
             {
-                if((!xobj_in_air) && (hero_on_air) && (!GetKey(Key_Right|Key_Left)) && (GetProperty(obj, 0, -1)!=isWater)) //если кончилась анимация прыжка и сброшена скорость падения
+                if((!in_air) && (hero_on_air) && (!GetKey(Key_Right|Key_Left)) && (GetProperty(obj, 0, -1)!=isWater)) //если кончилась анимация прыжка и сброшена скорость падения
                 {
-                    int pp1 = GetProperty(obj, -8, 1); 
-                    int pp2 = GetProperty(obj, 8, 1); 
-                    if((pp1!=isEmpty) && (pp1!=isWater) && (pp2!=isEmpty) && (pp2!=isWater)) 
+                    int prop_back = GetProperty(obj, -8, 1); 
+                    int prop_front = GetProperty(obj, 8, 1); 
+                    if((prop_back!=isEmpty) && (prop_back!=isWater) && (prop_front!=isEmpty) && (prop_front!=isWater)) 
                         dust_anim="FallDust";
                 }
-                hero_on_air=xobj_in_air;
+                hero_on_air=in_air;
                 if((jump_counter==0)&&(obj.YAccel>=0)&&(obj.YAccel<24/4)) hero_on_air=false;
 
                 if(GetKey(Key_Fire) && !GetLastKey(Key_Fire))
@@ -1988,14 +1988,14 @@ namespace Game
 
         private void Enemy(GameObject obj)
         {
-            bool xobj_in_air=Gravity(obj, 11);
+            bool in_air=Gravity(obj, 11);
             if(obj.Life!=0)
             {
                 DamageHero(obj, 24, true);
             }
-            if(obj.NoInterruptAnim || xobj_in_air)
+            if(obj.NoInterruptAnim || in_air)
             {
-                if(xobj_in_air)
+                if(in_air)
                 {
                     if(obj.XAccel!=0)
                     {
@@ -2006,7 +2006,7 @@ namespace Game
             else
             {
                 if(GetProperty(obj, 0, 1)==isSpike) obj.Life=0;
-                if((obj.Life==0) && (!xobj_in_air))
+                if((obj.Life==0) && (!in_air))
                 {
                     InitAnimation(obj, "EnemyDead", true);
                     obj.NoInterruptAnim=true;
@@ -2016,7 +2016,7 @@ namespace Game
                 {
                     obj.XAccel=0;
                     string new_anim="EnemyIdle";
-                    bool noi = false;
+                    bool no_interrupt = false;
                     if(obj.Status==0)
                     {
                         new_anim="EnemyIdle";
@@ -2047,7 +2047,7 @@ namespace Game
                         bool move = MoveObject(obj, speed, 14);
                         if(!move || (GetProperty(obj,20, 1)==isEmpty) || (GetProperty(obj,20, 1)==isWater) || (GetProperty(obj,20, 1)==isSpike))
                         {
-                            if(!xobj_in_air)
+                            if(!in_air)
                             {
                                 if(obj.Y==obj.YStart)
                                 {
@@ -2081,7 +2081,7 @@ namespace Game
                             else
                                 new_anim="EnemyPrepareAttack";
                             obj.NoInterruptAnim=true;
-                            noi = true;
+                            no_interrupt = true;
                         }
                     }
                     else if(obj.Status==2)
@@ -2093,7 +2093,7 @@ namespace Game
                             obj.Status=1;
                         }
                     }
-                    InitAnimation(obj, new_anim, noi);
+                    InitAnimation(obj, new_anim, no_interrupt);
                 }
             }
         }
@@ -2112,13 +2112,13 @@ namespace Game
             if(obj.NoInterruptAnim)
                 return;
             string new_anim="CannonIdle";
-            bool noi = false;
+            bool no_interrupt = false;
             if((game_cicle_counter & mask)==obj.Pause) //если таймер обнулён
             {
                 new_anim="CannonFire";
                 obj.NoInterruptAnim=true;
             }
-            InitAnimation(obj, new_anim, noi);
+            InitAnimation(obj, new_anim, no_interrupt);
         }
 
         private void Whale(GameObject obj)
@@ -2144,7 +2144,7 @@ namespace Game
                 {
                     DamageHero(obj, 8*3, true);
                     string new_anim="WhaleIdle";
-                    bool noi = false;
+                    bool no_interrupt = false;
 
                     if(!MoveObject(obj, 3, 16*2)) ChangeDirection(obj);
                     if(SeeToHero(obj))
@@ -2153,13 +2153,13 @@ namespace Game
                         {
                             MoveObject(obj, 2, 16*2);
                             new_anim="WhaleAttack"; 
-                            noi = true;
+                            no_interrupt = true;
                         }
                     }
                     if(!obj.NoInterruptAnim)
                     {
-                        InitAnimation(obj, new_anim, noi);
-                        if(noi)
+                        InitAnimation(obj, new_anim, no_interrupt);
+                        if(no_interrupt)
                         {
                             obj.NoInterruptAnim=true;
                             InitSFX(sfx.whale, true);
@@ -2235,9 +2235,9 @@ namespace Game
             }
             else
             {
-                bool xobj_in_air=Gravity(obj, 10);
+                bool in_air=Gravity(obj, 10);
 
-                if(xobj_in_air && obj.XAccel!=0)
+                if(in_air && obj.XAccel!=0)
                 {
                     MoveObject(obj,obj.XAccel, 16*2);
                 }
@@ -2249,8 +2249,8 @@ namespace Game
                         if(obj.NoInterruptAnim)
                             return;
                         string new_anim="BigGuyRun";
-                        bool noi=false;
-                        if(xobj_in_air) //если в воздухе
+                        bool no_interrupt=false;
+                        if(in_air) //если в воздухе
                         {
                             if(!obj.NoInterruptAnim)
                             {
@@ -2262,7 +2262,7 @@ namespace Game
                             if(obj.XAccel==(-1)*4)
                             {
                                 new_anim="BigGuyAttack";
-                                noi=true;
+                                no_interrupt=true;
                                 obj.NoInterruptAnim=true;
                                 obj.XAccel=6;
                                 JumpObject(obj, 20);
@@ -2276,17 +2276,17 @@ namespace Game
                         if(obj.Value==0)
                         {
                             obj.Value=100;
-                            if(!xobj_in_air) JumpObject(obj, 25);
+                            if(!in_air) JumpObject(obj, 25);
                         }
                         else
                         {
                             obj.Value--;
                         }
-                        InitAnimation(obj, new_anim, noi);
+                        InitAnimation(obj, new_anim, no_interrupt);
                     }
                     else
                     {
-                        if( !xobj_in_air )
+                        if( !in_air )
                         {
                             if(obj.Pause==0)
                             {
@@ -2347,9 +2347,9 @@ namespace Game
             }
             else
             {
-                bool xobj_in_air=Gravity(obj, 10);
+                bool in_air=Gravity(obj, 10);
 
-                if(xobj_in_air && obj.XAccel!=0)
+                if(in_air && obj.XAccel!=0)
                 {
                     MoveObject(obj,obj.XAccel, 16*2);
                 }
@@ -2361,8 +2361,8 @@ namespace Game
                         if(obj.NoInterruptAnim)
                             return;
                         string new_anim="CaptainRun";
-                        bool noi=false;
-                        if(xobj_in_air) //если в воздухе
+                        bool no_interrupt=false;
+                        if(in_air) //если в воздухе
                         {
                             if(!obj.NoInterruptAnim)
                             {
@@ -2374,7 +2374,7 @@ namespace Game
                             if(obj.XAccel==(-1)*4)
                             {
                                 new_anim="CaptainAttack";
-                                noi=true;
+                                no_interrupt=true;
                                 obj.NoInterruptAnim=true;
                                 obj.XAccel=6;
                                 JumpObject(obj, 12);
@@ -2390,16 +2390,16 @@ namespace Game
                             {
                                 ChangeDirection(obj);
                             }
-                            else if(!xobj_in_air) 
+                            else if(!in_air) 
                             {
                                 JumpObject(obj, 23);
                             }
                         }
-                        InitAnimation(obj, new_anim, noi);
+                        InitAnimation(obj, new_anim, no_interrupt);
                     }
                     else
                     {
-                        if( !xobj_in_air )
+                        if( !in_air )
                         {
                             if(obj.Pause==0)
                             {
@@ -2639,10 +2639,10 @@ namespace Game
                     byte prop = tiles_property[num];
                     if((((prop & 16)==0) || ((prop & 240)==240)) && ((prop&12)!=0))
                     {
-                        int and = 7;
-                        if((prop & 12)==4) and = 1;
-                        if((prop & 12)==8) and = 3;
-                        num+=(TimerTiles[prop & 3] & and);
+                        int frame_mask = 7;
+                        if((prop & 12)==4) frame_mask = 1;
+                        if((prop & 12)==8) frame_mask = 3;
+                        num+=(TimerTiles[prop & 3] & frame_mask);
                     }
                     if(((prop & 16)!=0) && ((prop & 240)!=240) && ((prop&12)!=0))
                     {
@@ -2782,9 +2782,9 @@ namespace Game
         [STAThread]
         static void Main()
         {
-            using (Game example = new Game())
+            using (Game game = new Game())
             {
-                example.Run(UpdateRate);
+                game.Run(UpdateRate);
             }
         }
 
@@ -2938,7 +2938,7 @@ namespace Game
             spr.Sprites.Clear();
             for(int i=0;i<sprites_num;i++)
             {
-                SreenSpriteImage sprite_img = new SreenSpriteImage();
+                ScreenSpriteImage sprite_img = new ScreenSpriteImage();
                 proj_reader.ReadString(); //name
                 int width = proj_reader.ReadInt32();
                 int height = proj_reader.ReadInt32();
@@ -3023,7 +3023,7 @@ namespace Game
 
         private class ScreensProject
         {
-            public List<SreenSpriteImage> Sprites = new List<SreenSpriteImage>();
+            public List<ScreenSpriteImage> Sprites = new List<ScreenSpriteImage>();
             public List<ScreenAnimation> Animation = new List<ScreenAnimation>();
         }
 
@@ -3047,12 +3047,12 @@ namespace Game
 
         public class ScreenSprite
         {
-            public SreenSpriteImage Sprite;
+            public ScreenSpriteImage Sprite;
             public int X;
             public int Y;
         }
 
-        public class SreenSpriteImage
+        public class ScreenSpriteImage
         {
             public Texture Image;
         }
@@ -3106,9 +3106,9 @@ namespace Game
                 game_sfx.Dispose();
             }
             sfx_bank[(int)num].Position=0;
-            NAudio.Wave.WaveFileReader fr_1=new NAudio.Wave.WaveFileReader(sfx_bank[(int)num]);
+            NAudio.Wave.WaveFileReader sfx_reader=new NAudio.Wave.WaveFileReader(sfx_bank[(int)num]);
             game_sfx = new NAudio.Wave.WaveOut();
-            game_sfx.Init(fr_1);
+            game_sfx.Init(sfx_reader);
             game_sfx.Play();
             if(high_priority)
             {
