@@ -312,7 +312,7 @@ namespace Game
             palette_statistics[402]++;
             VSync = VSyncMode.On;
             Icon = Properties.Resources.game_icon;
-            Bitmap one_pixel_img=new Bitmap(new Bitmap(1,1));
+            Bitmap one_pixel_img=new Bitmap(1,1);
             for(int i=0; i<512; i++)
             {
                 one_pixel_img.SetPixel(0,0,palette[i]);
@@ -503,8 +503,7 @@ namespace Game
             ObjectAnimation new_proj=new ObjectAnimation();
             new_proj.Name=name;
             string proj_path="../res/animations/"+name+".scproj";
-            Stream m=File.Open(proj_path, FileMode.Open); 
-            BinaryReader br_proj=new BinaryReader(m);
+            BinaryReader br_proj=new BinaryReader(File.Open(proj_path, FileMode.Open));
             br_proj.ReadString();//version
             new_proj.Sprites.Clear();
             int new_sprites_count=br_proj.ReadInt32();
@@ -988,8 +987,7 @@ namespace Game
             int objects_count=loc_file.ReadByte();
             for(int i = 0;i<objects_count;i++)
             {
-                GameObject new_obj;
-                new_obj = CreateObject();
+                GameObject new_obj = CreateObject();
                 new_obj.Name = objects_names[loc_file.ReadString()];
                 loc_file.ReadByte(); //drawx
                 loc_file.ReadByte(); //drawy
@@ -1199,7 +1197,7 @@ namespace Game
                     wr.Write((byte)(double_jump?255:0));
                     wr.Write((UInt16)left_treasure_count);
                     wr.Write((byte)last_diamant_num);
-                    wr.Write((byte)beaten_bosses);
+                    wr.Write(beaten_bosses);
                     wr.Close();
                     saved=true;
                 }
@@ -1249,8 +1247,8 @@ namespace Game
                 }
                 current_location=rd.ReadByte();
                 current_slot=rd.ReadByte();
-                hero_water_proof=((rd.ReadByte()==0)?false:true);
-                double_jump=((rd.ReadByte()==0)?false:true);
+                hero_water_proof=(rd.ReadByte()!=0);
+                double_jump=(rd.ReadByte()!=0);
                 left_treasure_count=rd.ReadUInt16();
                 last_diamant_num=rd.ReadByte();
                 beaten_bosses=rd.ReadByte();
@@ -1367,9 +1365,9 @@ namespace Game
                     }
                     if(color!=-1)
                     {
-                        SetPoint((float)x,(float)(y+64),color);
+                        SetPoint(x,y+64,color);
                         if((prop==isPlatform) && (temp_color==4))
-                            SetPoint((float)x,(float)(y+65),color);
+                            SetPoint(x,y+65,color);
                     }
                 }
             }
@@ -1380,8 +1378,8 @@ namespace Game
             int y_p=hero_object.Y/16;
             if(x_p<4)x_p=4;
             if(x_p>=251) x_p=251;
-            SetPoint((float)x_p,y_p+62,color);
-            SetPoint((float)x_p,y_p+63,color);
+            SetPoint(x_p,y_p+62,color);
+            SetPoint(x_p,y_p+63,color);
             foreach(GameObject temp_obj in game_objects)
             {
                 int x=temp_obj.X/16;
@@ -1403,7 +1401,7 @@ namespace Game
                         color=469;
                         if( ((tiles_property[location[x,y-1]]>>5)&7)==isWater) color=87;
                     }
-                    SetPoint((float)x,(float)(y+63),color);
+                    SetPoint(x,y+63,color);
                 }
             }
         }
@@ -1848,8 +1846,7 @@ namespace Game
         {
             if(Gravity(obj, 4))
             {
-                bool stop_frag = !MoveObject(obj,obj.XAccel, 14);
-                if(stop_frag)
+                if(!MoveObject(obj,obj.XAccel, 14))
                 {
                     ChangeDirection(obj);
                 }
@@ -2112,13 +2109,12 @@ namespace Game
             if(obj.NoInterruptAnim)
                 return;
             string new_anim="CannonIdle";
-            bool no_interrupt = false;
             if((game_cicle_counter & mask)==obj.Pause) //если таймер обнулён
             {
                 new_anim="CannonFire";
                 obj.NoInterruptAnim=true;
             }
-            InitAnimation(obj, new_anim, no_interrupt);
+            InitAnimation(obj, new_anim, false);
         }
 
         private void Whale(GameObject obj)
