@@ -157,8 +157,8 @@ namespace Game
                                 if((target_obj.Name!=idWhale)&&(target_obj.XAccel==0))
                                 {
                                     target_obj.Direction=!obj.Direction;
-                                    target_obj.YAccel=(-1)*10;
-                                    target_obj.XAccel=(-1)*4;
+                                    target_obj.YAccel=-10;
+                                    target_obj.XAccel=-4;
                                 }
                                 sfx dmg_sfx=sfx.cannon;
                                 switch(target_obj.Name)
@@ -211,7 +211,7 @@ namespace Game
                     new_obj.Name=idBullet;
                     new_obj.Direction=obj.Direction;
                     int fire_x=20;
-                    if(new_obj.Direction) fire_x=(-1)*fire_x; 
+                    if(new_obj.Direction) fire_x=-fire_x; 
                     new_obj.X=obj.X+fire_x;
                     new_obj.Y=obj.Y-6;
                     new_obj.Value=255;
@@ -650,7 +650,7 @@ namespace Game
                 int x = obj.X + 8;
                 int y = obj.Y + item_image.YOffset + 8;
                 int new_xoffset=item_image.XOffset;
-                if(obj.Direction) new_xoffset=(-1)*(item_image.ElemSprite.Width) - item_image.XOffset;
+                if(obj.Direction) new_xoffset=-item_image.ElemSprite.Width - item_image.XOffset;
                 x+=new_xoffset;
                 x-=x_home;
                 y-=y_home;
@@ -690,7 +690,7 @@ namespace Game
 
         private bool MoveObject(GameObject obj, int speed, int width_obj)
         {
-            if(speed<0) width_obj=(-1)*width_obj;
+            if(speed<0) width_obj=-width_obj;
             if((GetProperty(obj,width_obj, -1)!=isFloor)&&(GetProperty(obj, width_obj, -16)!=isFloor)&&((GetProperty(obj, width_obj, -27)!=isFloor)))
             {
                 int add=0;
@@ -704,7 +704,7 @@ namespace Game
                 {
                     real_speed+=add;
                 }
-                if(obj.Direction) real_speed = (-1)*real_speed;
+                if(obj.Direction) real_speed = -real_speed;
                 obj.X+=real_speed;
                 return true;
             }
@@ -716,7 +716,7 @@ namespace Game
 
         private void JumpObject(GameObject obj, int yaccel)
         {
-            obj.YAccel=(-1)*yaccel;
+            obj.YAccel=-yaccel;
             if(GetProperty(obj,0,-1)!=isWater)
             {
                 CreateDust(obj, "JumpDust",0);
@@ -752,7 +752,7 @@ namespace Game
             obj.Y+=speed;
             if(obj.YAccel<0)
             {
-                prop_left = GetProperty(obj, (-1)*width_obj,-28);
+                prop_left = GetProperty(obj, -width_obj,-28);
                 prop_right = GetProperty(obj, width_obj,-28);
                 if((obj.Name==idHero) && (GetKey(Key_Right|Key_Left)))
                 {
@@ -769,7 +769,7 @@ namespace Game
             }
             else
             {
-                prop_left=GetProperty(obj,(-1)*width_obj,0);
+                prop_left=GetProperty(obj,-width_obj,0);
                 prop_right=GetProperty(obj,width_obj,0);
                 if(((obj.Y & 15)<8) && 
                     ((prop_left==isFloor) ||(prop_right==isFloor) || (prop_left==isPlatform)||(prop_right==isPlatform)||((prop_left==isSpike)&&(prop_right==isSpike)) || (prop_left==isShift) || (prop_right==isShift)))
@@ -825,7 +825,7 @@ namespace Game
             frag_obj.X = obj.X;
             frag_obj.Y = obj.Y;
             frag_obj.XAccel = (rnd.Next()&3)+1;
-            frag_obj.YAccel = ((rnd.Next()&15)+10)*(-1);
+            frag_obj.YAccel = -((rnd.Next()&15)+10);
             frag_obj.Direction = ((rnd.Next()&1)==0);
             frag_obj.Priority = 1;
             frag_obj.Animations=obj.Animations;
@@ -937,7 +937,7 @@ namespace Game
                 InitSFX(dmg_sfx,true);
                 InitAnimation(hero_object, anim_name, true);
                 hero_object.XAccel=1;
-                hero_object.YAccel=(-1)*10;
+                hero_object.YAccel=-10;
                 hero_object.Pause=50;
                 undead_counter=30;
                 SetVibration(10000,50000,10);
@@ -1104,7 +1104,7 @@ namespace Game
 
         private int GetProperty(GameObject obj, int xoffset, int yoffset)
         {
-            if(obj.Direction) xoffset=(-1)*xoffset;
+            if(obj.Direction) xoffset=-xoffset;
             int x = (obj.X + xoffset)/16;
             int y = (obj.Y + yoffset)/16;
             if(x>=256)
@@ -1665,7 +1665,7 @@ namespace Game
                 hero_on_air=in_air;
                 if(hero_on_air)
                 {
-                    MoveObject(obj,(-1)*4, 14);
+                    MoveObject(obj,-4, 14);
                 }
                 else
                 {
@@ -1689,12 +1689,12 @@ namespace Game
                     obj.Life=0;
                     new_anim="HeroCriticalDamage";
                     dmg_sfx=sfx.hero_damage_1;
-                    obj.XAccel=(-1)*4;
+                    obj.XAccel=-4;
                 }
                 InitSFX(dmg_sfx,true);
                 InitAnimation(obj, new_anim, true);
                 obj.NoInterruptAnim=true;
-                obj.YAccel=(-1)*20;
+                obj.YAccel=-20;
             }
             else
             {
@@ -1735,7 +1735,7 @@ namespace Game
                     }
                     if(!obj.NoInterruptAnim || hero_on_air)
                     {
-                        if(!crouch && MoveObject(obj,(1)*4, 14) && !hero_on_air) new_anim="HeroRun";
+                        if(!crouch && MoveObject(obj,4, 14) && !hero_on_air) new_anim="HeroRun";
                     }
                 }
                 if(GetKey(Key_Up))
@@ -1745,13 +1745,13 @@ namespace Game
                         if(obj.X<(near_door.X-1))
                         {
                             obj.Direction=false;
-                            MoveObject(obj,(1)*4, 14);
+                            MoveObject(obj,4, 14);
                             new_anim="HeroRun"; 
                         }
                         else if(obj.X>(near_door.X+1))
                         {
                             obj.Direction=true;
-                            MoveObject(obj,(1)*4, 14);
+                            MoveObject(obj,4, 14);
                             new_anim="HeroRun"; 
                         }
                         else
@@ -2167,9 +2167,9 @@ namespace Game
                     }
                     else if((obj.YAccel==1) && (GetProperty(obj, 0, 1)==isFloor))
                     {
-                        obj.YAccel=(-1)*1; //sub y velocity
+                        obj.YAccel=-1; //sub y velocity
                     }
-                    else if((obj.YAccel==(-1)*1) && (GetProperty(obj, 0, -(16*2+12))==isFloor))
+                    else if((obj.YAccel==-1) && (GetProperty(obj, 0, -(16*2+12))==isFloor))
                     {
                         obj.YAccel=1; //sub y velocity
                     }
@@ -2255,7 +2255,7 @@ namespace Game
                         }
                         else
                         {
-                            if(obj.XAccel==(-1)*4)
+                            if(obj.XAccel==-4)
                             {
                                 new_anim="BigGuyAttack";
                                 no_interrupt=true;
@@ -2367,7 +2367,7 @@ namespace Game
                         }
                         else
                         {
-                            if(obj.XAccel==(-1)*4)
+                            if(obj.XAccel==-4)
                             {
                                 new_anim="CaptainAttack";
                                 no_interrupt=true;
