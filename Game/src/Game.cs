@@ -316,7 +316,7 @@ namespace Game
             for(int i=0; i<512; i++)
             {
                 one_pixel_img.SetPixel(0,0,palette[i]);
-                next_palette_point[i]=new Texture(one_pixel_img);
+                palette_points[i]=new Texture(one_pixel_img);
             }
             StartGame();
         }
@@ -2802,14 +2802,14 @@ namespace Game
             GL.End();
         }
 
-        private Texture[] next_palette_point = new Texture[512];
+        private Texture[] palette_points = new Texture[512];
 
-        private void SetPoint(float x, float y, int next_palette_color)
+        private void SetPoint(float x, float y, int color_index)
         {
             x+=16+(ProjectionWidth-winWidth)/2+1;
             y+=16+(ProjectionHeight-winHeight)/2+1;
-            palette_statistics[next_palette_color]++;
-            next_palette_point[next_palette_color].Bind();
+            palette_statistics[color_index]++;
+            palette_points[color_index].Bind();
             GL.Color4(Color4.White);
             GL.Begin(PrimitiveType.Quads);
             GL.TexCoord2(0, 0);
@@ -2835,7 +2835,7 @@ namespace Game
 
         private void ClearRect(float x, float y, float width, float height)
         {
-            next_palette_point[0].Bind();
+            palette_points[0].Bind();
             GL.Color4(Color4.White);
             GL.Begin(PrimitiveType.Quads);
             GL.TexCoord2(0, 0);
@@ -2854,7 +2854,7 @@ namespace Game
             if(width==0 || height==0) return;
             x+=16+(ProjectionWidth-winWidth)/2+1;
             y+=16+(ProjectionHeight-winHeight)/2+1;
-            next_palette_point[511].Bind();
+            palette_points[511].Bind();
             GL.Color4(Color4.White);
             GL.Begin(PrimitiveType.Quads);
             GL.TexCoord2(0, 0);
@@ -2979,7 +2979,7 @@ namespace Game
                     }
                     animation.Frames.Add(frame);
                 }
-                spr.Animation.Add(animation);
+                spr.Animations.Add(animation);
             }
             proj_reader.Close();
             return spr;
@@ -2987,7 +2987,7 @@ namespace Game
 
         private void DrawScreen(ScreensProject proj, int anim, int frame)
         {
-            foreach(ScreenSprite temp_sprite in proj.Animation[anim].Frames[frame].Sprites)
+            foreach(ScreenSprite temp_sprite in proj.Animations[anim].Frames[frame].Sprites)
                 DrawSprite(temp_sprite.Sprite.Image, temp_sprite.X*8, temp_sprite.Y*8);
         }
 
@@ -3020,7 +3020,7 @@ namespace Game
         private class ScreensProject
         {
             public List<ScreenSpriteImage> Sprites = new List<ScreenSpriteImage>();
-            public List<ScreenAnimation> Animation = new List<ScreenAnimation>();
+            public List<ScreenAnimation> Animations = new List<ScreenAnimation>();
         }
 
         public class ScreenAnimation
